@@ -2,10 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Windows;
-using HP.PrintPreview.Services;
-using HP.PrintPreview.Services.File;
-using HP.PrintPreview.Services.Localization;
-using HP.PrintPreview.Services.Log;
+using IXVEVO.PrintPreview.Services;
+using IXVEVO.PrintPreview.Services.File;
+using IXVEVO.PrintPreview.Services.Localization;
+using IXVEVO.PrintPreview.Services.Log;
 using HostPreviewApp.AppLibrary.FileHelper;
 using System.Globalization;
 

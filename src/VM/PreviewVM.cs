@@ -1,5 +1,5 @@
-using HP.PrintPreview.Services;
-using HP.PrintPreview.Services.Log;
+using IXVEVO.PrintPreview.Services;
+using IXVEVO.PrintPreview.Services.Log;
 using HostPreviewApp.AppLibrary;
 using HostPreviewApp.VM.Interfaces;
 using System;
@@ -739,7 +739,7 @@ namespace HostPreviewApp.VM
             }
             else
             {
-                var warning = string.Format(ServiceLocator.GetService<HP.PrintPreview.Services.Localization.ILocalizationService>().LocalizeString("STR_FILE_NOT_EXISTS_MESSAGE"), fullName);
+                var warning = string.Format(ServiceLocator.GetService<IXVEVO.PrintPreview.Services.Localization.ILocalizationService>().LocalizeString("STR_FILE_NOT_EXISTS_MESSAGE"), fullName);
                 ServiceLocator.GetService<ILogger>().WriteError(warning);
                 System.Windows.MessageBox.Show(warning);
                 return bitmapImage;
@@ -1011,11 +1011,11 @@ namespace HostPreviewApp.VM
 
                     var unit = this.Units == Units.Millimeters ? "STR_MM_LITERAL" : "STR_INCHES";
 
-                    this.PageSize = string.Format("=~ {0:0.0} x {1:0.0} {2}", this.PaperWidth, this.PaperHeight, ServiceLocator.GetService<HP.PrintPreview.Services.Localization.ILocalizationService>().LocalizeString(unit));
+                    this.PageSize = string.Format("=~ {0:0.0} x {1:0.0} {2}", this.PaperWidth, this.PaperHeight, ServiceLocator.GetService<IXVEVO.PrintPreview.Services.Localization.ILocalizationService>().LocalizeString(unit));
 
                     if (this.MarginsLayoutType == eMarginsLayout.Oversize)
                     {
-                        this.PageSize = string.Format("{0} + {1}", this.PageSize, ServiceLocator.GetService<HP.PrintPreview.Services.Localization.ILocalizationService>().LocalizeString("STR_MARGINS"));
+                        this.PageSize = string.Format("{0} + {1}", this.PageSize, ServiceLocator.GetService<IXVEVO.PrintPreview.Services.Localization.ILocalizationService>().LocalizeString("STR_MARGINS"));
                     }
                 }
             }
@@ -1052,7 +1052,7 @@ namespace HostPreviewApp.VM
 
                 // Only layouts that are not in this list, such as Oversize, inset the V-trimmer by
                 // the printer margin. Every listed layout trims at the page edge.
-                if (this.MarginsLayoutType == eMarginsLayout.Standard || this.MarginsLayoutType == eMarginsLayout.Default || this.MarginsLayoutType == eMarginsLayout.Borderless || this.MarginsLayoutType == eMarginsLayout.ClipContentByMargins)
+                if (this.MarginsLayoutType == eMarginsLayout.Standard || this.MarginsLayoutType == eMarginsLayout.None || this.MarginsLayoutType == eMarginsLayout.Borderless || this.MarginsLayoutType == eMarginsLayout.ClipContentByMargins)
                 {
                     this.Roll.Children[0].VTrimmerMargin = 0;
                 }
@@ -1095,7 +1095,7 @@ namespace HostPreviewApp.VM
         /// </summary>
         public void UpdatePageNumber()
         {
-            var PageNumberTitle = ServiceLocator.GetService<HP.PrintPreview.Services.Localization.ILocalizationService>().LocalizeString("STR_PAGENUM_TITLE");
+            var PageNumberTitle = ServiceLocator.GetService<IXVEVO.PrintPreview.Services.Localization.ILocalizationService>().LocalizeString("STR_PAGENUM_TITLE");
             var PageErrorCountString = PageNumberTitle + " " + CurrentItem.ToString() + "/" + Images.Count;
             PageNumber = PageErrorCountString;
         }
