@@ -328,7 +328,7 @@ namespace HostPreviewApp
       double rollWidth = prev.Roll.Width / CONSTANTS.SCALE_FACTOR;
       double minor = m_paperHeight < m_paperWidth ? m_paperHeight : m_paperWidth;
       double mayor = m_paperHeight > m_paperWidth ? m_paperHeight : m_paperWidth;
-      if (prev.Units == Units.Millimeters)
+      if (prev.Units == Units.Inches)
       {
         minor *= CONSTANTS.MM_TO_INCHES;
         mayor *= CONSTANTS.MM_TO_INCHES;

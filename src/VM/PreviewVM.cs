@@ -916,12 +916,12 @@ namespace HostPreviewApp.VM
 
         public void LoadImageToPreview(int rotation)
         {
-            // Paper size goes into preview units by SCALE_FACTOR, and millimetres are then
+            // Paper size goes into preview units by SCALE_FACTOR, and inches are then
             // converted with MM_TO_INCHES, so the page item's Width and Height are in the same
             // units as Roll.Width, PrinterMargin and WASTE_MARGIN * SCALE_FACTOR.
             double bmpWidth = this.PaperWidth * CONSTANTS.SCALE_FACTOR;
             double bmpHeight = this.PaperHeight * CONSTANTS.SCALE_FACTOR;
-            if (this.Units == Units.Millimeters)
+            if (this.Units == Units.Inches)
             {
                 bmpWidth *= CONSTANTS.MM_TO_INCHES;
                 bmpHeight *= CONSTANTS.MM_TO_INCHES;
