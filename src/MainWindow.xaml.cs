@@ -571,8 +571,9 @@ namespace HostPreviewApp
       int paperHeight = 0;
       this.Dispatcher.Invoke(new Action(delegate()
       {
-        paperWidth = (int)this.m_paperWidth;
-        paperHeight = (int)this.m_paperHeight;
+        double toMillimetres = ((PreviewVM)this.DataContext).Units == Units.Inches ? CONSTANTS.MM_TO_INCHES : 1;
+        paperWidth = (int)(this.m_paperWidth * toMillimetres);
+        paperHeight = (int)(this.m_paperHeight * toMillimetres);
       }));
 
       GhostscriptSettings settings = new GhostscriptSettings();
