@@ -61,6 +61,7 @@ namespace Com.Hp.Ipg.Lfp.HostIO
         private string Request()
         {
             string uri = "http://" + m_address.Name + "/" + m_protocolType;
+            Log.Instance.Write("Asking " + uri);
             try
             {
                 var request = (HttpWebRequest)WebRequest.Create(uri);
