@@ -13,6 +13,7 @@ namespace Com.Hp.Ipg.Lfp.HostIO
         private readonly Address m_address;
         private readonly string m_protocolType;
         private int m_timeoutMilliseconds = 100000;
+        private string m_answer;
 
         public Context(Address address, string protocolType)
         {
@@ -29,16 +30,17 @@ namespace Com.Hp.Ipg.Lfp.HostIO
         }
 
         /// <summary>
-        /// True where the printer answers for this protocol.
+        /// True where the printer answers for this protocol; GetPrinterMediaStatus reads that answer.
         /// </summary>
         public bool Validate()
         {
-            return Request() != null;
+            m_answer = Request();
+            return m_answer != null;
         }
 
         public List<MediaPathStatus> GetPrinterMediaStatus()
         {
-            string answer = Request();
+            string answer = m_answer ?? Request();
             if (answer == null)
             {
                 return null;
