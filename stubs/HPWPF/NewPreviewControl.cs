@@ -135,15 +135,19 @@ namespace Com.Hp.Ppsg.Lfp.HpWpf.Controls
         }
 
         /// <summary>
+        /// How far the printer reaches past its platen on each side.
+        /// </summary>
+        private double PrinterOverhang
+        {
+            get { return Math.Max(0, PrinterWidth - PrinterPlatenWidth) / 2; }
+        }
+
+        /// <summary>
         /// Where the roll's top left corner is drawn, in pixels.
         /// </summary>
         private Point Origin
         {
-            get
-            {
-                double overhang = Math.Max(0, PrinterWidth - PrinterPlatenWidth) / 2;
-                return new Point(Border + overhang * Zoom + m_pan.X, (HideRuler ? 0 : RulerHeight) + Border + PrinterHeight * Zoom + m_pan.Y);
-            }
+            get { return new Point(Border + PrinterOverhang * Zoom + m_pan.X, (HideRuler ? 0 : RulerHeight) + Border + PrinterHeight * Zoom + m_pan.Y); }
         }
 
         protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
@@ -160,7 +164,7 @@ namespace Com.Hp.Ppsg.Lfp.HpWpf.Controls
             drawingContext.PushTransform(new MatrixTransform(zoom, 0, 0, zoom, origin.X, origin.Y));
 
             var outline = new Pen(Brushes.Black, 1 / zoom);
-            double overhang = Math.Max(0, PrinterWidth - PrinterPlatenWidth) / 2;
+            double overhang = PrinterOverhang;
             if (PrinterWidth > 0 && PrinterHeight > 0)
             {
                 drawingContext.DrawRectangle(Brushes.Gainsboro, outline, new Rect(-overhang, -PrinterHeight, PrinterWidth, PrinterHeight));
