@@ -496,6 +496,7 @@ namespace HostPreviewApp
               encoder.Save(fs);
             }
           }
+          doc.Close();
 
           PreviewVM prev = (PreviewVM)DataContext;
           CommonHelper.UpdateImagesList(prev, tempPath, ".jpg", 0, false, this.m_numberOfCopies, this.m_numberOfPages, false, this.m_driverType);
@@ -1070,7 +1071,11 @@ namespace HostPreviewApp
         {
           if (client.CanRead && client.CanWrite)
           {
-            client.Read(buffer, 0, CONSTANTS.BUFFER_SIZE);
+            Array.Clear(buffer, 0, CONSTANTS.BUFFER_SIZE);
+            if (client.Read(buffer, 0, CONSTANTS.BUFFER_SIZE) == 0)
+            {
+              break;
+            }
             string currentLine = System.Text.Encoding.Default.GetString(buffer);
 
             int i = currentLine.IndexOf("\0\0");

@@ -134,7 +134,7 @@ namespace HostPreviewApp.AppLibrary
                     }
 
                     // Loop to find the bottom blank area end position
-                    int newBottomY = imgWidth;
+                    int newBottomY = imgHeight - 1;
                     boolColored = false;
                     for (int i = imgHeight - 1; i >= 0 && !boolColored; i--)
                     {
@@ -186,7 +186,10 @@ namespace HostPreviewApp.AppLibrary
                 }
                 // Saving happens after the source bitmap is disposed, because a Bitmap built from
                 // a path keeps that file locked until disposal.
-                bmpCrop.Save(sourcePath, format);
+                using (bmpCrop)
+                {
+                    bmpCrop.Save(sourcePath, format);
+                }
             }
             catch (Exception exc)
             {

@@ -427,7 +427,7 @@ namespace HostPreviewApp.AppLibrary
                     case eColorMode.BlackAndWhite:
                         // Only exact white stays white and every other colour becomes black. This
                         // is stricter than the 0.9 threshold used for bitmaps.
-                        newColor = (color == 0xFFFFFF) ? color : 0x000000;
+                        newColor = ((color & 0xFFFFFF) == 0xFFFFFF) ? 0xFFFFFF : 0x000000;
                         break;
                     default:
                         break;

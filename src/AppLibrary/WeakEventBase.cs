@@ -54,9 +54,8 @@ namespace HostPreviewApp.AppLibrary
             // return results to live delegates
             deadHandlers.ForEach(eh =>
             {
-                // The target can be collected between the snapshot and this point. IsAlive is
-                // checked again, but a target that dies right after the check still makes the
-                // Delegate getter fail.
+                // The target can be collected between the snapshot and this point, and then the
+                // Delegate getter gives null.
                 var eventHandler = eh.IsAlive ? eh.Delegate : null;
 
                 if (eventHandler != null)
@@ -125,9 +124,12 @@ namespace HostPreviewApp.AppLibrary
         /// </summary>
         public T Delegate
         {
-            // Reads Target only once. If it has been collected, a null target is passed to
-            // CreateDelegate for an instance method.
-            get { return (T)(object)System.Delegate.CreateDelegate(typeof(T), m_weakReference.Target, m_methodInfo); }
+            // Reads Target only once, and gives null if it has been collected.
+            get
+            {
+                object target = m_weakReference.Target;
+                return target == null ? null : (T)(object)System.Delegate.CreateDelegate(typeof(T), target, m_methodInfo);
+            }
         }
 
         /// <summary>

@@ -68,6 +68,28 @@ namespace HostPreviewApp.Tests
         }
 
         [Fact]
+        public void WhitePageIsKeptWhole()
+        {
+            using (var folder = new TempFolder())
+            {
+                string page = Path.Combine(folder.Path, "page_1_0.tif");
+                using (var bitmap = new Bitmap(20, 30))
+                using (Graphics graphics = Graphics.FromImage(bitmap))
+                {
+                    graphics.Clear(Color.White);
+                    bitmap.Save(page, ImageFormat.Tiff);
+                }
+
+                CommonHelper.CropImagesWithRemoveTopBottomBlankAreas(page, 0);
+
+                using (var cropped = new Bitmap(page))
+                {
+                    Assert.Equal(new Size(20, 30), cropped.Size);
+                }
+            }
+        }
+
+        [Fact]
         public void UnreadableImageIsLeftAndLogged()
         {
             using (var folder = new TempFolder())

@@ -21,7 +21,7 @@ namespace HostPreviewApp.Tests
                 file.Append("second\n");
 
                 Assert.Equal("first\nsecond\n", File.ReadAllText(Path.Combine(logs, "1.txt")));
-                Assert.Equal(new[] { "first", "second", string.Empty }, file.ReadAllLines());
+                Assert.Equal(new[] { "first", "second" }, file.ReadAllLines());
             }
         }
 

@@ -1,5 +1,6 @@
 namespace HostPreviewApp.AppLibrary.FileHelper
 {
+    using System;
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
@@ -30,9 +31,13 @@ namespace HostPreviewApp.AppLibrary.FileHelper
         /// <returns>A list of every line inside of the file located at the IFile's path</returns>
         public IList<string> ReadAllLines()
         {
-            // Split on '\n' only leaves any '\r' at the end of each line. Text ending in '\n'
-            // gives an empty last entry.
-            return this.ReadToEnd().Split('\n').ToList<string>();
+            // A line break ends the last line and starts no new one.
+            var lines = this.ReadToEnd().Split(new[] { "\r\n", "\n" }, StringSplitOptions.None).ToList<string>();
+            if (lines[lines.Count - 1].Length == 0)
+            {
+                lines.RemoveAt(lines.Count - 1);
+            }
+            return lines;
         }
 
         /// <returns>A string containing the content of the file located at the IFile's path</returns>
